@@ -80,14 +80,14 @@ public class PluginTests : IDisposable
         Do("hold C", "up", "up");
         Assert.Equal(1.1664f, Size("0"));
         var o = Ctrl("0").CurrentOptions;
-        Assert.Equal(0f, o.Duration);
         Assert.Equal(MathF.Pow(1.1664f, -0.415f), o.AnimSpeedMultiplier, 5);
         Assert.Equal(MathF.Pow(1.1664f, -0.6f), o.FootstepPitchMultiplier, 5);
         Assert.False(o.SuppressVoicePitch);
         Do("down", "down");
         Assert.False(Ctrl("0").IsScaled);
-        Do("down", "wait 10");
+        Do("down");
         Assert.Equal(0.9259f, Size("0"));
+        Assert.Equal(0f, Ctrl("0").CurrentOptions.Duration);
     }
 
     [Fact]
