@@ -106,14 +106,13 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        readonly T min, max;
+        public AcceptableValueRange(T minValue, T maxValue) { min = minValue; max = maxValue; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            if (min.CompareTo(value) > 0) return min;
+            if (max.CompareTo(value) < 0) return max;
             return value;
         }
     }

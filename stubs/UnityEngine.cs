@@ -22,7 +22,7 @@ namespace UnityEngine
 
     public class GameObject : Object
     {
-        internal static readonly List<Component> All = new List<Component>();
+        internal static readonly List<Component> Scene = new List<Component>();
         readonly List<Component> components = new List<Component>();
 
         // Sends Awake, then OnEnable, as the engine does.
@@ -30,7 +30,7 @@ namespace UnityEngine
         {
             var c = new T { gameObject = this };
             components.Add(c);
-            All.Add(c);
+            Scene.Add(c);
             Engine.Send(c, "Awake");
             Engine.Send(c, "OnEnable");
             return c;
@@ -46,15 +46,15 @@ namespace UnityEngine
         {
             Time.unscaledTime += step;
             GUI.Drawn.Clear();
-            foreach (var c in GameObject.All.ToList()) Send(c, "Update");
-            foreach (var c in GameObject.All.ToList()) Send(c, "OnGUI");
+            foreach (var c in GameObject.Scene.ToList()) Send(c, "Update");
+            foreach (var c in GameObject.Scene.ToList()) Send(c, "OnGUI");
         }
 
         // Unloads the scene: every component gets OnDisable; the clock and input start again.
         public static void Reset()
         {
-            foreach (var c in GameObject.All) Send(c, "OnDisable");
-            GameObject.All.Clear();
+            foreach (var c in GameObject.Scene) Send(c, "OnDisable");
+            GameObject.Scene.Clear();
             GUI.Drawn.Clear();
             Time.unscaledTime = 0f;
             Keyboard.current = new Keyboard();
@@ -111,9 +111,9 @@ namespace UnityEngine
         public static Color white => new Color(1f, 1f, 1f, 1f);
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, MiddleCenter }
 
     public class GUIStyleState
     {
