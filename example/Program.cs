@@ -31,7 +31,7 @@ public static class Program
         string line;
         while ((line = Console.ReadLine()) != null)
             Console.WriteLine(Run(line) ? Status()
-                : "usage: hold KEY | release KEY | up | down | wait S | receive ACTOR VALUE | dead [ACTOR] | alive [ACTOR] | pause | resume");
+                : "usage: hold KEY | release KEY | up | down | wait S | receive ACTOR VALUE | dead [ACTOR] | alive [ACTOR] | master ACTOR | pause | resume");
     }
 
     // offline: the local avatar alone. host: the local player is actor 1 and master, beside actor 2.
@@ -96,6 +96,10 @@ public static class Program
                 var a = w.Length == 1 ? PlayerAvatar.instance : Avatar(w[1]);
                 if (a == null) return false;
                 a.deadSet = w[0] == "dead";
+                break;
+            case "master":
+                if (w.Length != 2 || !int.TryParse(w[1], out int actor)) return false;
+                PhotonNetwork.MasterClient = actor == PhotonNetwork.LocalPlayer?.ActorNumber ? PhotonNetwork.LocalPlayer : new Player(actor);
                 break;
             case "pause":
             case "resume":

@@ -232,14 +232,15 @@ namespace FreeScale
 
             bool shrink = y < 0f;
             // Scrolling in the direction already applied does nothing, so only real changes reach
-            // ScalerCore.
-            if (shrink == FixedShrunk) return;
+            // ScalerCore; a factor left from a host that ran the mod is not normal size, so up releases it.
+            if (shrink == FixedShrunk && Mathf.Approximately(LocalFactor, 1f)) return;
             if (!fixedLogged)
             {
                 fixedLogged = true;
                 Log.LogInfo("Host does not run FreeScale: using ScalerCore's fixed-size request (scroll down = shrink, up = restore).");
             }
             FixedShrunk = shrink;
+            LocalFactor = 1f;
             if (shrink) fixedUsed = true;
             MuteUntil = Time.unscaledTime + 2f; // restore-phase tail
             FixedRequest(local, shrink);

@@ -135,6 +135,13 @@ public class PluginTests : IDisposable
         Do("up");
         Assert.Equal(1f, Size("2"));
         Assert.Empty(PhotonNetwork.Sent);
+
+        Load("host"); // a size held by a host that ran the mod, then a master without it
+        Do("hold C", "up", "master 2", "up");
+        Assert.Equal(1f, Size("1"));
+        Do("wait 2.1");
+        ScaleManager.ForceApply(PlayerAvatar.instance.gameObject, ScaleOptions.Growth);
+        Assert.Equal(1, Ctrl("1").ScreenEffectPlays);
     }
 
     [Fact]
